@@ -43,6 +43,13 @@ namespace AutoSearchProtocol {
             handle_udp_recv();
             handle_tcp_recv();
         }
+        //向服务器发送数据，格式与服务端的BroadcastData相同
+        public void SendData(byte[] data) {
+            ByteStream bs = new ByteStream(data.Length + 64);
+            bs.StreamIn((int)Protocol.TCP_DATA);
+            Global.WriteVeriedTcpData(bs, data, 0, data.Length);
+            m_tcpSock.Send(bs.data, bs.wCursor, SocketFlags.None);
+        }
         //销毁Udp，如果Tcp还存活着，你最好先把它关掉
         private void disconnect_udp_and_tcp() {
             //检查tcp连接状态
@@ -54,7 +61,7 @@ namespace AutoSearchProtocol {
             if (Active) {
                 foreach (Socket sock in m_udpSocks) {
                     if (tempConnected)//如果之前是连接状态，则关闭也要进行
-                        sock.Shutdown(SocketShutdown.Both);
+                        try { sock.Shutdown(SocketShutdown.Both); } catch { }//udp套接字未连接时会失败，忽略
                     sock.Close();
                 }
                 m_udpSocks = null;
@@ -85,8 +92,9 @@ namespace AutoSearchProtocol {
                 IPEndPoint lep = new IPEndPoint(IPAddress.Parse(ipArray[i]), Global.ASP_UDP_PORT);
                 //绑定socket网络地址
                 udp_listener.Bind(lep);
-                //使socket不会导致reset的错误信息
-                udp_listener.IOControl(unchecked((int)Global.SIO_UDP_CONNRESET), new byte[] { Convert.ToByte(false) }, null);
+                //使socket不会导致reset的错误信息（该控制码仅Windows支持）
+                if (OperatingSystem.IsWindows())
+                    udp_listener.IOControl(unchecked((int)Global.SIO_UDP_CONNRESET), new byte[] { Convert.ToByte(false) }, null);
                 m_udpSocks[i] = udp_listener;
             }
         }
@@ -169,7 +177,7 @@ namespace AutoSearchProtocol {
                             m_tcpBs.SetW(0);
                             m_tcpBs.SetR(0);
                             m_tcpBs.StreamIn(data);//把剩余内容搬运到字节起点，缓冲
-                            if (m_tcpBs.readLeft > 0)//加载器所有内容，才退出
+                            if (m_tcpBs.readLeft >= 4)//加载器所有内容，才退出；不足4字节的协议头留待下次接收
                                 continue;
                             break;
                         }

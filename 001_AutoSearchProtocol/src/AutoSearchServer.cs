@@ -22,7 +22,7 @@ namespace AutoSearchProtocol {
                         create_tcp_server();
                     } else {
                         //关服
-                        clear_tcp();
+                        destroy_tcp_socks();
                     }
                     m_active = value;
                 }
@@ -164,8 +164,9 @@ namespace AutoSearchProtocol {
             udp_sock.Bind(udp_ep);
             //创建广播属性
             udp_sock.EnableBroadcast = true;
-            //使socket不会导致reset的错误信息，客户端如果关闭的话，这可能引发udp的连接错误，所以我们要屏蔽异常
-            udp_sock.IOControl(unchecked((int)Global.SIO_UDP_CONNRESET), new byte[] { Convert.ToByte(false) }, null);
+            //使socket不会导致reset的错误信息，客户端如果关闭的话，这可能引发udp的连接错误，所以我们要屏蔽异常（该控制码仅Windows支持）
+            if (OperatingSystem.IsWindows())
+                udp_sock.IOControl(unchecked((int)Global.SIO_UDP_CONNRESET), new byte[] { Convert.ToByte(false) }, null);
             //成功连接，记录信息
             m_broadcastGroup = new UdpBroadcastGroup(udp_sock, udp_ep);
         }
@@ -184,7 +185,7 @@ namespace AutoSearchProtocol {
         //广播type0型协议，告诉用户该服务端存在
         private void broadcast_message_udp(byte[] data, int offset, int size) {
             //广播的IP终结点
-            IPEndPoint ep = new IPEndPoint(IPAddress.Broadcast, Global.ASP_UDP_PORT);
+            IPEndPoint ep = new IPEndPoint(Global.ASP_BROADCAST_IP, Global.ASP_UDP_PORT);
             //发送当前广播信息
             m_broadcastGroup.serverSock.SendTo(data, offset, size, SocketFlags.None, ep);
         }

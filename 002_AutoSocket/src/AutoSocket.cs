@@ -108,10 +108,22 @@ namespace AutoSocket
             }
             catch
             {
-                Console.WriteLine("Client " + m_sock.RemoteEndPoint.ToString() + " is Disconnected");
+                if (m_sock == null)
+                    return;
+                try
+                {
+                    Console.WriteLine("Client " + m_sock.RemoteEndPoint + " is Disconnected");
+                }
+                catch (ObjectDisposedException)
+                {
+                    // 이쪽의 Dispose가 소켓을 닫음: 조용히 끝냄
+                    m_sock = null;
+                    return;
+                }
                 if (OnDisconnected != null)
                     OnDisconnected();
                 m_sock.Close();
+                m_sock = null;
             }
         }
     }

@@ -65,7 +65,15 @@ namespace AutoSocket
 
         private void process_udp_recv(IAsyncResult ar)
         {
-            int recvSize = m_udpSock.EndReceive(ar);
+            int recvSize;
+            try
+            {
+                recvSize = m_udpSock.EndReceive(ar);
+            }
+            catch (SocketException ex) when (ex.SocketErrorCode == SocketError.OperationAborted)
+            {
+                return; // Dispose가 소켓을 닫음
+            }
 
             if (m_connectCount > 0)
             {

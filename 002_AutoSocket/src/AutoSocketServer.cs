@@ -54,7 +54,7 @@ namespace AutoSocket
         public void FindClient()
         {
             string ep = m_thisTcpEp.ToString();
-            m_udpSock.SendTo(ASCIIEncoding.ASCII.GetBytes(ep), new IPEndPoint(IPAddress.Broadcast, GlobalParam.BROADCAST_PORT));
+            m_udpSock.SendTo(ASCIIEncoding.ASCII.GetBytes(ep), new IPEndPoint(GlobalParam.BROADCAST_IP, GlobalParam.BROADCAST_PORT));
         }
 
         private void process_tcp_accept(IAsyncResult ar)

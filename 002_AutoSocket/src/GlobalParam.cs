@@ -1,8 +1,11 @@
+using System.Net;
+
 namespace AutoSocket
 {
-    class GlobalParam
+    public class GlobalParam
     {
         public const int BROADCAST_PORT = 25567;
+        public static IPAddress BROADCAST_IP = IPAddress.Broadcast;
         
         public enum AutoSocketProtocol
         {
