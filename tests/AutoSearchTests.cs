@@ -101,24 +101,30 @@ public class AutoSearchTests : IDisposable
         new Random(2).NextBytes(second);
 
         server.BroadcastData(first);
+        server.BroadcastData(new byte[0]);
         server.BroadcastData(second);
+        Assert.Throws<ArgumentException>(() => server.BroadcastData(third, 2, 10));
         server.BroadcastData(third, 2, 3);
 
-        Assert.True(Poll(() => received.Count == 3 || !client.Connected));
-        Assert.Equal(new[] { first, second, new byte[] { 3, 4, 5 } }, received);
+        Assert.True(Poll(() => received.Count == 4 || !client.Connected));
+        Assert.Equal(new[] { first, new byte[0], second, new byte[] { 3, 4, 5 } }, received);
     }
 
     [Fact]
     public void ClientDataReachesServer()
     {
         Connect();
-        byte[] received = null;
-        server.OnRecvData += data => received = data;
+        List<byte[]> received = new List<byte[]>();
+        server.OnRecvData += data => received.Add(data);
+        // past the server's 4096-byte buffer, and joined with the next message
+        byte[] first = new byte[5000];
+        new Random(3).NextBytes(first);
 
+        client.SendData(first);
         client.SendData(new byte[] { 9, 8, 7 });
 
-        Assert.True(Poll(() => received != null));
-        Assert.Equal(new byte[] { 9, 8, 7 }, received);
+        Assert.True(Poll(() => received.Count == 2 || server.ClientCount == 0));
+        Assert.Equal(new[] { first, new byte[] { 9, 8, 7 } }, received);
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Threading;
 using AutoSocket;
@@ -70,10 +72,34 @@ public class AutoSocketTests : IDisposable
         Assert.Equal(new byte[] { 1, 2 }, atServer);
         Assert.Equal(new byte[] { 3 }, atClient);
 
+        // three frames by hand: two joined in one read, the third split across two
+        List<byte[]> all = new List<byte[]>();
+        pair[0].OnDataRecv += data => all.Add(data);
+        List<byte> frames = new List<byte>();
+        foreach (byte[] data in new[] { new byte[] { 4 }, new byte[] { 5, 6 }, new byte[] { 7, 8, 9 } })
+            frames.AddRange(BitConverter.GetBytes(0x1011).Concat(BitConverter.GetBytes(data.Length)).Concat(data));
+        pair[1].InnerSocket.Send(frames.Take(frames.Count - 2).ToArray());
+        Thread.Sleep(100);
+        pair[1].InnerSocket.Send(frames.Skip(frames.Count - 2).ToArray());
+        Assert.True(Wait(() => all.Count == 3));
+        Assert.Equal(new[] { new byte[] { 4 }, new byte[] { 5, 6 }, new byte[] { 7, 8, 9 } }, all);
+
         pair[1].Send(new byte[10240]);
         Assert.True(Wait(() => serverLost && clientLost));
         Assert.Null(pair[0].InnerSocket);
         Assert.Null(pair[1].InnerSocket);
+    }
+
+    [Fact]
+    public void HandlerThatThrowsDoesNotStopAccepting()
+    {
+        bool thrown = false;
+        server.OnClientConnect += sock => { if (!thrown) { thrown = true; throw new InvalidOperationException(); } };
+        client.ConnectOne();
+        server.FindClient();
+        Assert.True(Wait(() => thrown));
+
+        Assert.NotNull(Connect()[0]);
     }
 
     private static bool DisposeTells(Action dispose, AutoSocket.AutoSocket other)

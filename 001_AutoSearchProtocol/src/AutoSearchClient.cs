@@ -70,10 +70,12 @@ namespace AutoSearchProtocol {
         //断开tcp连接
         private void disconnect_tcp() {
             if (OnServerDisconnected != null) OnServerDisconnected(m_tcpSock.RemoteEndPoint);
-            //通知服务端你要断开
-            m_tcpSock.Send(BitConverter.GetBytes((int)Protocol.CLIENT_DISCONNECT));
-            //完全关闭套接字
-            m_tcpSock.Shutdown(SocketShutdown.Both);
+            try {//服务端已断开时通知会失败，照样关闭
+                //通知服务端你要断开
+                m_tcpSock.Send(BitConverter.GetBytes((int)Protocol.CLIENT_DISCONNECT));
+                //完全关闭套接字
+                m_tcpSock.Shutdown(SocketShutdown.Both);
+            } catch (SocketException) { }
             m_tcpSock.Close();
             m_tcpSock = null;
             //记录状态
@@ -111,6 +113,7 @@ namespace AutoSearchProtocol {
                 m_connected = true;
                 if (OnServerConnected != null) OnServerConnected(m_tcpSock.RemoteEndPoint);
             } catch {
+                m_tcpSock.Close();
                 throw new Exception(string.Format("无法连接至tcp服务器[{0}:{1}]", ip, port));
             }
         }
@@ -162,7 +165,7 @@ namespace AutoSearchProtocol {
                             return;
                         } else {
                             int datalen = Global.VerifyTcpData(m_tcpBs);
-                            while (datalen > 0) {
+                            while (datalen >= 0) {
                                 byte[] data = m_tcpBs.ReadBytes(datalen);
                                 if (OnRecvData != null) OnRecvData(data);
                                 isAllReaded = true;
@@ -185,6 +188,7 @@ namespace AutoSearchProtocol {
                     if (m_tcpBs.writeLeft == 0) m_tcpBs.Expanse(2f);//如果读取过多，触发扩容字节序机制
                 } catch {
                     if (OnServerDisconnected != null) OnServerDisconnected(sock.RemoteEndPoint);
+                    sock.Close();
                     m_tcpSock = null;
                     m_connected = false;
                 }

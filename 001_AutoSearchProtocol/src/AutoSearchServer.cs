@@ -4,6 +4,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Collections;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 
 namespace AutoSearchProtocol {
     public class AutoSearchServer {
@@ -23,6 +24,7 @@ namespace AutoSearchProtocol {
                     } else {
                         //关服
                         destroy_tcp_socks();
+                        m_broadcastGroup.serverSock.Close();
                     }
                     m_active = value;
                 }
@@ -36,6 +38,7 @@ namespace AutoSearchProtocol {
         private TcpServerGroup m_tcpServer;
         private UdpBroadcastGroup m_broadcastGroup;
         private ByteStream m_bs = null;
+        private ConditionalWeakTable<Socket, ByteStream> m_clientBs = new ConditionalWeakTable<Socket, ByteStream>();//各客户端的接收缓冲
         private string m_serverIp;
         private bool m_active = false;
         private DateTime m_lastSearchClientTime = DateTime.Now;
@@ -143,8 +146,10 @@ namespace AutoSearchProtocol {
             Console.WriteLine("Close Tcp Server");
             if (m_tcpServer.serverSock == null) return;//不存在服务端时，忽略
             foreach (Socket sock in m_tcpServer.clientSockList) {
-                sock.Send(BitConverter.GetBytes((int)Protocol.SERVER_DISCONNECT));
-                sock.Shutdown(SocketShutdown.Both);
+                try {//客户端已断开时通知会失败，照样关闭
+                    sock.Send(BitConverter.GetBytes((int)Protocol.SERVER_DISCONNECT));
+                    sock.Shutdown(SocketShutdown.Both);
+                } catch (SocketException) { }
                 sock.Close();
             }
             m_tcpServer.clientSockList.Clear();
@@ -229,6 +234,7 @@ namespace AutoSearchProtocol {
                 });
                 if (old_sock != null) {
                     m_tcpServer.clientSockList.Remove(old_sock);//把旧的socket删掉
+                    old_sock.Close();
                 } else {
                     if (OnClientConnected != null) OnClientConnected(new_client.RemoteEndPoint);
                 }
@@ -244,28 +250,39 @@ namespace AutoSearchProtocol {
                 sockList.AddRange(m_tcpServer.clientSockList);//添加要阻塞的客户端socket
                 Socket.Select(sockList, null, null, 0);//不阻塞的查询，因为要循环的操作
                 foreach (Socket sock in sockList) {
+                    ByteStream bs = m_clientBs.GetValue(sock, _sock => new ByteStream(BUFFER_SIZE));//每个客户端自己的缓冲，留住未收全的信息
                     try {//尝试连接tcp
-                        m_bs.SetR(0);
-                        m_bs.SetW(sock.ReceiveFrom(m_bs.data, ref tempClientEp));//m_bs.writeLeft
-                        Protocol flag = (Protocol)m_bs.ReadInt32();
-                        //客户端通知服务端他要离开本服务了
-                        if (flag == Protocol.CLIENT_DISCONNECT) {
-                            if (OnClientDisconnected != null) OnClientDisconnected(sock.RemoteEndPoint);
-                            m_tcpServer.clientSockList.Remove(sock);
-                            sock.Close();//关闭不用的socket
-                            return;
-                        } else {//处理信息
-                            int datalen = Global.VerifyTcpData(m_bs);
-                            while (datalen > 0) {
-                                byte[] data = m_bs.ReadBytes(datalen);
+                        int readLen = sock.ReceiveFrom(bs.data, bs.wCursor, bs.writeLeft, SocketFlags.None, ref tempClientEp);
+                        if (readLen == 0) throw new SocketException((int)SocketError.ConnectionReset);//客户端已关闭连接
+                        bs.SetR(0);
+                        bs.SetW(bs.wCursor + readLen);
+                        while (bs.readLeft >= 4) {
+                            Protocol flag = (Protocol)bs.ReadInt32();
+                            //客户端通知服务端他要离开本服务了
+                            if (flag == Protocol.CLIENT_DISCONNECT) {
+                                if (OnClientDisconnected != null) OnClientDisconnected(sock.RemoteEndPoint);
+                                m_tcpServer.clientSockList.Remove(sock);
+                                sock.Close();//关闭不用的socket
+                                return;
+                            } else {//处理信息
+                                int datalen = Global.VerifyTcpData(bs);
+                                if (datalen < 0) {//信息未收全，回退4个字节，等下次接收
+                                    bs.SetR(bs.rCursor - 4);
+                                    break;
+                                }
+                                byte[] data = bs.ReadBytes(datalen);
                                 if (OnRecvData != null) OnRecvData(data);
-                                datalen = Global.VerifyTcpData(m_bs);
                             }
                         }
+                        byte[] rest = bs.ReadBytes(bs.readLeft);
+                        bs.SetW(0);
+                        bs.StreamIn(rest);//把剩余内容搬运到字节起点
+                        if (bs.writeLeft == 0) bs.Expanse(2f);//缓冲区满时扩容
                     } catch//连接失败，相当于关闭了客户端，删除tcp服务器对应的客户端
                     {
                         if (OnClientDisconnected != null) OnClientDisconnected(sock.RemoteEndPoint);
                         m_tcpServer.clientSockList.Remove(sock);
+                        sock.Close();
                     }
                 }
             }

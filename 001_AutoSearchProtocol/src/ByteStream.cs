@@ -68,19 +68,19 @@ namespace AutoSearchProtocol {
         #endregion
         #region --- 写 入 ---
         public ByteStream StreamIn(int i) {//注意，一定要进行类型转换，否则的话会找不到合适的构造函数
-            TryStreamIn(BitConverter.GetBytes(i), 0, 4);
+            if (!TryStreamIn(BitConverter.GetBytes(i), 0, 4)) throw new ArgumentException("数据越界或缓冲区不足，写入失败");
             return this;
         }
         public ByteStream StreamIn(float f) {
-            TryStreamIn(BitConverter.GetBytes(f), 0, 4);
+            if (!TryStreamIn(BitConverter.GetBytes(f), 0, 4)) throw new ArgumentException("数据越界或缓冲区不足，写入失败");
             return this;
         }
         public ByteStream StreamIn(byte[] data) {
-            TryStreamIn(data, 0, data.Length);
+            if (!TryStreamIn(data, 0, data.Length)) throw new ArgumentException("数据越界或缓冲区不足，写入失败");
             return this;
         }
         public ByteStream StreamIn(byte[] data, int offset, int len) {
-            TryStreamIn(data, offset, len);
+            if (!TryStreamIn(data, offset, len)) throw new ArgumentException("数据越界或缓冲区不足，写入失败");
             return this;
         }
         public ByteStream StreamIn(string str) {
@@ -135,7 +135,7 @@ namespace AutoSearchProtocol {
         //读出字符串，以'\0'截止
         public ByteStream StreamOut(ref string str) {
             int writeLen = 0;//读出的数据量
-            for (int i = rCursor; i < m_size; i++) {
+            for (int i = rCursor; i < m_wCur; i++) {
                 if (m_data[i] != 0)
                     writeLen++;
                 else
@@ -143,6 +143,7 @@ namespace AutoSearchProtocol {
             }
             str = Encoding.ASCII.GetString(m_data, m_rCur, writeLen);
             m_rCur += writeLen;//读出的数据转入字符串，读取缓冲区增加
+            if (m_rCur < m_wCur) m_rCur++;//跳过'\0'
             return this;
         }
         public byte[] StreamOut(int len) {

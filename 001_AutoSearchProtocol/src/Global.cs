@@ -23,11 +23,11 @@ namespace AutoSearchProtocol {
         }
         //验证Tcp的数据是否验证合法，如果合法，有足够的长度，则返回需要读取的数据长度，否则返回<0的数值
         internal static int VerifyTcpData(ByteStream bs) {
-            if (bs.wCursor - bs.rCursor < SOCKET_DATA_HEADER.Length + 4) return 0; //数据头尚未读全
+            if (bs.wCursor - bs.rCursor < SOCKET_DATA_HEADER.Length + 4) return -1; //数据头尚未读全
             if (Encoding.ASCII.GetString(bs.data, bs.rCursor, SOCKET_DATA_HEADER.Length) == "HEADER") { //包确实的HEADER标志是对的
                 int datalen = BitConverter.ToInt32(bs.data, bs.rCursor + SOCKET_DATA_HEADER.Length);
                 if (datalen < 0) return -1; //长度非法
-                if (datalen > bs.wCursor - bs.rCursor - 4 - SOCKET_DATA_HEADER.Length) return 0; //数据包长度不匹配，代表读入数据不全
+                if (datalen > bs.wCursor - bs.rCursor - 4 - SOCKET_DATA_HEADER.Length) return -1; //数据包长度不匹配，代表读入数据不全
                 bs.SetR(bs.rCursor + 4 + SOCKET_DATA_HEADER.Length);//读入数据头
                 return datalen;
             }

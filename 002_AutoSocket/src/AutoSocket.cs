@@ -25,6 +25,7 @@ namespace AutoSocket
         public event EmptyDel OnDisconnected;
 
         private byte[] m_buf = new byte[10240];
+        private int m_bufLen = 0; // m_buf에 받아 둔 바이트 수
 
         public AutoSocket(Socket sock)
         {
@@ -55,7 +56,14 @@ namespace AutoSocket
         {
             if (m_sock != null)
             {
-                m_sock.Send(BitConverter.GetBytes((int)GlobalParam.AutoSocketProtocol.TCP_DISCONNECT));
+                try
+                {
+                    m_sock.Send(BitConverter.GetBytes((int)GlobalParam.AutoSocketProtocol.TCP_DISCONNECT));
+                }
+                catch (SocketException)
+                {
+                    // 상대가 이미 끊음: 알릴 곳이 없음
+                }
                 m_sock.Close();
                 m_sock = null;
             }
@@ -69,33 +77,45 @@ namespace AutoSocket
                 recv = m_sock.EndReceive(ar);
                 if (recv > 0)
                 {
-
-                    switch ((GlobalParam.AutoSocketProtocol)BitConverter.ToInt32(m_buf, 0))
+                    m_bufLen += recv;
+                    int used = -1;
+                    while (m_bufLen >= 4 && used != 0)
                     {
-                        case GlobalParam.AutoSocketProtocol.TCP_DISCONNECT:
-                            {
-                                Console.WriteLine("Client " + m_sock.RemoteEndPoint.ToString() + " is Disconnected");
-                                if (OnDisconnected != null)
-                                    OnDisconnected();
-                                m_sock.Close();
-                                m_sock = null;
-                                return;
-                            }
-                        case GlobalParam.AutoSocketProtocol.TCP_DATA:
-                            {
-                                int length = BitConverter.ToInt32(m_buf, 4);
-                                if (length < 0 || length > m_buf.Length - 8)
-                                    throw new ArgumentOutOfRangeException("length");
-                                m_recvBuf = new byte[length];
-                                Array.Copy(m_buf, 8, m_recvBuf, 0, length);
-                                if (OnDataRecv != null)
-                                    OnDataRecv(m_recvBuf);
-                                break;
-                            }
+                        used = m_bufLen; // 모르는 프로토콜: 받아 둔 것을 버림
+                        switch ((GlobalParam.AutoSocketProtocol)BitConverter.ToInt32(m_buf, 0))
+                        {
+                            case GlobalParam.AutoSocketProtocol.TCP_DISCONNECT:
+                                {
+                                    Console.WriteLine("Client " + m_sock.RemoteEndPoint.ToString() + " is Disconnected");
+                                    if (OnDisconnected != null)
+                                        OnDisconnected();
+                                    m_sock.Close();
+                                    m_sock = null;
+                                    return;
+                                }
+                            case GlobalParam.AutoSocketProtocol.TCP_DATA:
+                                {
+                                    int length = m_bufLen < 8 ? 0 : BitConverter.ToInt32(m_buf, 4);
+                                    if (length < 0 || length > m_buf.Length - 8)
+                                        throw new ArgumentOutOfRangeException("length");
+                                    if (m_bufLen < 8 + length)
+                                    {
+                                        used = 0; // 아직 다 받지 못함: 다음 수신을 기다림
+                                        break;
+                                    }
+                                    m_recvBuf = new byte[length];
+                                    Array.Copy(m_buf, 8, m_recvBuf, 0, length);
+                                    if (OnDataRecv != null)
+                                        OnDataRecv(m_recvBuf);
+                                    used = 8 + length;
+                                    break;
+                                }
+                        }
+                        m_bufLen -= used;
+                        Array.Copy(m_buf, used, m_buf, 0, m_bufLen);
                     }
 
-
-                    m_sock.BeginReceive(m_buf, 0, m_buf.Length,
+                    m_sock.BeginReceive(m_buf, m_bufLen, m_buf.Length - m_bufLen,
                         SocketFlags.None, process_recv, null);
                 }
                 else
@@ -108,11 +128,12 @@ namespace AutoSocket
             }
             catch
             {
-                if (m_sock == null)
+                Socket sock = m_sock; // Dispose가 다른 스레드에서 m_sock을 비울 수 있음
+                if (sock == null)
                     return;
                 try
                 {
-                    Console.WriteLine("Client " + m_sock.RemoteEndPoint + " is Disconnected");
+                    Console.WriteLine("Client " + sock.RemoteEndPoint + " is Disconnected");
                 }
                 catch (ObjectDisposedException)
                 {
@@ -122,7 +143,7 @@ namespace AutoSocket
                 }
                 if (OnDisconnected != null)
                     OnDisconnected();
-                m_sock.Close();
+                sock.Close();
                 m_sock = null;
             }
         }

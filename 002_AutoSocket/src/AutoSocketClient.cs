@@ -4,6 +4,7 @@ using System.Text;
 using System.Net;
 using System.Net.Sockets;
 using System.Diagnostics;
+using System.Threading;
 
 namespace AutoSocket
 {
@@ -29,7 +30,7 @@ namespace AutoSocket
 
         public void ConnectOne()
         {
-            ++m_connectCount;
+            Interlocked.Increment(ref m_connectCount);
         }
         private int m_connectCount = 0;
 
@@ -77,7 +78,7 @@ namespace AutoSocket
 
             if (m_connectCount > 0)
             {
-                --m_connectCount;
+                Interlocked.Decrement(ref m_connectCount);
 
                 string str = ASCIIEncoding.ASCII.GetString(m_buf, 0, recvSize);
                 Console.WriteLine(str);
@@ -99,6 +100,12 @@ namespace AutoSocket
                 }
                 catch
                 {
+                    if (!m_tcpSock.Connected)
+                    {
+                        // 연결 실패: 소켓을 닫고 요청을 되돌려 다음 알림에서 다시 시도
+                        m_tcpSock.Close();
+                        Interlocked.Increment(ref m_connectCount);
+                    }
                     begin_listen_udp_broadcast();
                 }
             }

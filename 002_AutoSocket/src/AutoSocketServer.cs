@@ -65,11 +65,10 @@ namespace AutoSocket
                 Console.WriteLine("Client " + clientSock.RemoteEndPoint.ToString() + " Connected");
                 AutoSocket autoSocket = new AutoSocket(clientSock);
                 m_clientSocks.Add(autoSocket);
+                m_tcpSock.BeginAccept(process_tcp_accept, null); // 처리기가 실패해도 다음 연결을 받음
 
                 if (this.OnClientConnect != null)
                     this.OnClientConnect(autoSocket);
-
-                m_tcpSock.BeginAccept(process_tcp_accept, null);
             }
             catch (Exception ex)
             {
