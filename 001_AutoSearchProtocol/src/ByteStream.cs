@@ -68,15 +68,15 @@ namespace AutoSearchProtocol {
         #endregion
         #region --- 写 入 ---
         public ByteStream StreamIn(int i) {//注意，一定要进行类型转换，否则的话会找不到合适的构造函数
-            if (!TryStreamIn(BitConverter.GetBytes(i), 0, 4)) throw new ArgumentException("数据越界或缓冲区不足，写入失败");
+            StreamIn(BitConverter.GetBytes(i), 0, 4);
             return this;
         }
         public ByteStream StreamIn(float f) {
-            if (!TryStreamIn(BitConverter.GetBytes(f), 0, 4)) throw new ArgumentException("数据越界或缓冲区不足，写入失败");
+            StreamIn(BitConverter.GetBytes(f), 0, 4);
             return this;
         }
         public ByteStream StreamIn(byte[] data) {
-            if (!TryStreamIn(data, 0, data.Length)) throw new ArgumentException("数据越界或缓冲区不足，写入失败");
+            StreamIn(data, 0, data.Length);
             return this;
         }
         public ByteStream StreamIn(byte[] data, int offset, int len) {
