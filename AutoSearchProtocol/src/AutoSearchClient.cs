@@ -47,7 +47,7 @@ namespace AutoSearchProtocol {
         public void SendData(byte[] data) {
             ByteStream bs = new ByteStream(data.Length + 64);
             bs.StreamIn((int)Protocol.TCP_DATA);
-            Global.WriteVeriedTcpData(bs, data, 0, data.Length);
+            Global.WriteVerifiedTcpData(bs, data, 0, data.Length);
             m_tcpSock.Send(bs.data, bs.wCursor, SocketFlags.None);
         }
         //销毁Udp，如果Tcp还存活着，你最好先把它关掉
@@ -185,7 +185,7 @@ namespace AutoSearchProtocol {
                             break;
                         }
                     }
-                    if (m_tcpBs.writeLeft == 0) m_tcpBs.Expanse(2f);//如果读取过多，触发扩容字节序机制
+                    if (m_tcpBs.writeLeft == 0) m_tcpBs.Expand(2f);//如果读取过多，触发扩容字节序机制
                 } catch {
                     if (OnServerDisconnected != null) OnServerDisconnected(sock.RemoteEndPoint);
                     sock.Close();

@@ -87,7 +87,7 @@ namespace AutoSearchProtocol {
             Console.WriteLine("发送" + len);
             ByteStream bs = new ByteStream(len + 64);
             bs.StreamIn((int)Protocol.TCP_DATA);
-            Global.WriteVeriedTcpData(bs, data, offset, len);
+            Global.WriteVerifiedTcpData(bs, data, offset, len);
             foreach (Socket s in m_tcpServer.clientSockList)
                 s.Send(bs.data, bs.wCursor, SocketFlags.None);//尝试发送，tcp可靠
         }
@@ -277,7 +277,7 @@ namespace AutoSearchProtocol {
                         byte[] rest = bs.ReadBytes(bs.readLeft);
                         bs.SetW(0);
                         bs.StreamIn(rest);//把剩余内容搬运到字节起点
-                        if (bs.writeLeft == 0) bs.Expanse(2f);//缓冲区满时扩容
+                        if (bs.writeLeft == 0) bs.Expand(2f);//缓冲区满时扩容
                     } catch//连接失败，相当于关闭了客户端，删除tcp服务器对应的客户端
                     {
                         if (OnClientDisconnected != null) OnClientDisconnected(sock.RemoteEndPoint);

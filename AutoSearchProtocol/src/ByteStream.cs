@@ -37,7 +37,7 @@ namespace AutoSearchProtocol {
             m_rCur = readed;
         }
         #region ---内 存 管 理---
-        public void Expanse(float coefficient = 1.5f) {
+        public void Expand(float coefficient = 1.5f) {
             if (coefficient <= 0) return;
             int newSize = (int)(m_size * coefficient);
             byte[] new_data = new byte[newSize];

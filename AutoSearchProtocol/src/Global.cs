@@ -33,7 +33,7 @@ namespace AutoSearchProtocol {
             }
             return -1; //头标记不匹配
         }
-        internal static void WriteVeriedTcpData(ByteStream bs, byte[] data, int offset, int len) {
+        internal static void WriteVerifiedTcpData(ByteStream bs, byte[] data, int offset, int len) {
             bs.StreamIn(SOCKET_DATA_HEADER).StreamIn(len).StreamIn(data, offset, len);
         }
     }

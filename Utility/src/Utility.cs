@@ -11,11 +11,11 @@ namespace Utility
         {
             IPAddress[] addr = Dns.GetHostAddresses(Dns.GetHostName());
             System.Collections.Generic.List<string> strs = new System.Collections.Generic.List<string>();
-            foreach (IPAddress var in addr)
+            foreach (IPAddress ip in addr)
             {
-                if (var.AddressFamily == AddressFamily.InterNetwork)
+                if (ip.AddressFamily == AddressFamily.InterNetwork)
                 {
-                    strs.Add(var.ToString());
+                    strs.Add(ip.ToString());
                 }
             }
             addr_str = strs.ToArray();
@@ -59,17 +59,17 @@ namespace Utility
             {
                 return default(T);
             }
-            IntPtr stuffBuf = Marshal.AllocHGlobal(length);
+            IntPtr structBuf = Marshal.AllocHGlobal(length);
             try
             {
-                Marshal.Copy(bytes, startIndex, stuffBuf, length);
-                return (T)Marshal.PtrToStructure(stuffBuf, typeof(T));
+                Marshal.Copy(bytes, startIndex, structBuf, length);
+                return (T)Marshal.PtrToStructure(structBuf, typeof(T));
             }
             catch (Exception ex){
                 throw new Exception("BytesToStruct Fail: " + ex.Message);
             }
             finally{
-                Marshal.FreeHGlobal(stuffBuf);
+                Marshal.FreeHGlobal(structBuf);
             }
         }
     }
