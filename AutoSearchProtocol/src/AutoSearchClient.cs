@@ -37,7 +37,7 @@ namespace AutoSearchProtocol {
         }
         ~AutoSearchClient() {
             //进程结束后，自动清除所有socket数据
-            disconnect_udp_and_tcp();//如果直接点击ubnity的结束按钮，终结者不会调用这个函数
+            disconnect_udp_and_tcp();//如果直接点击Unity的结束按钮，终结者不会调用这个函数
         }
         public void Mainloop() {
             handle_udp_recv();

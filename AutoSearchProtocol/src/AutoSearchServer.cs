@@ -52,7 +52,7 @@ namespace AutoSearchProtocol {
         }
         ~AutoSearchServer() {
             //进程结束后，自动清除所有socket数据
-            destroy_udp_and_tcp();//如果直接点击ubnity的结束按钮，终结者不会调用这个函数
+            destroy_udp_and_tcp();//如果直接点击Unity的结束按钮，终结者不会调用这个函数
         }
         //主循环
         public void Mainloop() {
