@@ -183,7 +183,7 @@ namespace AutoSearchProtocol {
             socket.Bind(new IPEndPoint(IPAddress.Parse(m_serverIp), Global.ASP_TCP_SERVER_PORT));
             //监听Client端的连接，五人同时连接
             socket.Listen(5);
-            Console.WriteLine(("Open Tcp Server At " + m_serverIp + " : " + Global.ASP_TCP_SERVER_PORT));
+            Console.WriteLine("Open Tcp Server At " + m_serverIp + " : " + Global.ASP_TCP_SERVER_PORT);
             //服务器连接成功
             m_tcpServer = new TcpServerGroup(socket);
         }

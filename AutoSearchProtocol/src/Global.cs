@@ -9,7 +9,7 @@ namespace AutoSearchProtocol {
         public const int ASP_UDP_PORT = 37615;       //搜索端口
         public const int ASP_TCP_SERVER_PORT = 37616;//连接端口
         public static IPAddress ASP_BROADCAST_IP = IPAddress.Broadcast;//广播地址
-        internal const uint SIO_UDP_CONNRESET = 0x9800000C;
+        internal const uint SIO_UDP_CONNRESET = IOC_IN | IOC_VENDOR | 12;
         private const uint IOC_IN = 0x80000000;
         private const uint IOC_VENDOR = 0x18000000;
         internal static readonly byte[] SOCKET_DATA_HEADER = Encoding.ASCII.GetBytes("HEADER");

@@ -70,9 +70,8 @@ namespace AutoSocket
                 if (this.OnClientConnect != null)
                     this.OnClientConnect(autoSocket);
             }
-            catch (Exception ex)
+            catch (Exception)
             {
-                string str = ex.Message;
             }
         }
     }
