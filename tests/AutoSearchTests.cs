@@ -54,8 +54,8 @@ public class AutoSearchTests : IDisposable
 
         Assert.Equal(IPAddress.Loopback, ((IPEndPoint)required).Address);
         Assert.Equal(IPAddress.Loopback, ((IPEndPoint)connected).Address);
-        Assert.Equal("127.0.0.1:37616", serverEp.ToString());
-        Assert.Equal("127.0.0.1:37616", client.ServerEp.ToString());
+        Assert.Equal("127.0.0.1:" + Global.ASP_TCP_SERVER_PORT, serverEp.ToString());
+        Assert.Equal("127.0.0.1:" + Global.ASP_TCP_SERVER_PORT, client.ServerEp.ToString());
         Assert.Equal("127.0.0.1", server.ServerIp);
     }
 

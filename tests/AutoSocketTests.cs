@@ -77,7 +77,7 @@ public class AutoSocketTests : IDisposable
         pair[0].OnDataRecv += data => all.Add(data);
         List<byte> frames = new List<byte>();
         foreach (byte[] data in new[] { new byte[] { 4 }, new byte[] { 5, 6 }, new byte[] { 7, 8, 9 } })
-            frames.AddRange(BitConverter.GetBytes(0x1011).Concat(BitConverter.GetBytes(data.Length)).Concat(data));
+            frames.AddRange(BitConverter.GetBytes((int)GlobalParam.AutoSocketProtocol.TCP_DATA).Concat(BitConverter.GetBytes(data.Length)).Concat(data));
         pair[1].InnerSocket.Send(frames.Take(frames.Count - 2).ToArray());
         Thread.Sleep(100);
         pair[1].InnerSocket.Send(frames.Skip(frames.Count - 2).ToArray());
